@@ -13,8 +13,8 @@ namespace TeeCalc.Tests
 
         private TeeCalc_Engine.TeeCalc_Engine NewEngine()
         {
+            // A new path: no licence archive stands there.
             string startPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(startPath);
             return new TeeCalc_Engine.TeeCalc_Engine(startPath, hasInternet => { }, messages.Add)
             {
                 FailureActivation = "activation failed",

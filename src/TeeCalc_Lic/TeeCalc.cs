@@ -15,17 +15,17 @@ namespace TeeCalc_Lic
             // ShowMessageBox are handed to it as callbacks.
             _TeeCalc_Engine = new TeeCalc_Engine.TeeCalc_Engine(Application.StartupPath, SetHasInternet, ShowMessageBox)
             {
-                CallMsgActivation = strings.LocalizedText01,
-                CallMsgDeActivation = strings.LocalizedText02,
-                FailureActivation = strings.LocalizedText04,
-                FailureDeActivation = strings.LocalizedText05,
-                SuccessActivation = strings.LocalizedText06,
-                SuccessDeActivation = strings.LocalizedText07
+                CallMsgActivation = strings.CallMsgActivation,
+                CallMsgDeActivation = strings.CallMsgDeActivation,
+                FailureActivation = strings.FailureActivation,
+                FailureDeActivation = strings.FailureDeActivation,
+                SuccessActivation = strings.SuccessActivation,
+                SuccessDeActivation = strings.SuccessDeActivation
             };
 
             InitializeComponent();
 
-            this.Text = strings.LocalizedText08;
+            this.Text = strings.Title;
         }
 
         public void DeliverLicense(string zipPath)
@@ -82,7 +82,7 @@ namespace TeeCalc_Lic
 
         public void SetHasInternet(bool hasInternet)
         {
-            void SetHasInternetInternal() => Text = hasInternet ? strings.LocalizedText10 : strings.LocalizedText09;
+            void SetHasInternetInternal() => Text = hasInternet ? strings.OnlineTitle : strings.OfflineTitle;
             // Runs through Invoke, so the controls are touched only on the UI thread.
             void SetHasInternetUI()
             {
@@ -106,7 +106,7 @@ namespace TeeCalc_Lic
 
         public void ShowMessageBox(string message)
         {
-            MessageBox.Show(message, strings.LocalizedText08, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(message, strings.Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
 
@@ -134,7 +134,7 @@ namespace TeeCalc_Lic
 
         private void SetCheckingTitle()
         {
-            this.Text = strings.LocalizedText03;
+            this.Text = strings.CheckingTitle;
         }
 
         private async void CopyKey_Click(object sender, EventArgs e)

@@ -33,7 +33,7 @@ namespace TeeCalc_Lic
             this.Activate = new System.Windows.Forms.Button();
             this.MachineID = new System.Windows.Forms.Button();
             this.saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
-            this.CopyKey = new System.Windows.Forms.Button();
+            this.DeActivate = new System.Windows.Forms.Button();
             this.close = new System.Windows.Forms.Button();
             this.licenseId = new System.Windows.Forms.TextBox();
             this.LicenseID = new System.Windows.Forms.Button();
@@ -66,12 +66,12 @@ namespace TeeCalc_Lic
             this.saveFileDialog1.FileName = "openFileDialog1";
             resources.ApplyResources(this.saveFileDialog1, "saveFileDialog1");
             // 
-            // CopyKey
+            // DeActivate
             // 
-            resources.ApplyResources(this.CopyKey, "CopyKey");
-            this.CopyKey.Name = "CopyKey";
-            this.CopyKey.UseVisualStyleBackColor = true;
-            this.CopyKey.Click += new System.EventHandler(this.CopyKey_Click);
+            resources.ApplyResources(this.DeActivate, "DeActivate");
+            this.DeActivate.Name = "DeActivate";
+            this.DeActivate.UseVisualStyleBackColor = true;
+            this.DeActivate.Click += new System.EventHandler(this.DeActivate_Click);
             // 
             // close
             // 
@@ -122,7 +122,7 @@ namespace TeeCalc_Lic
             this.Controls.Add(this.LicenseID);
             this.Controls.Add(this.licenseId);
             this.Controls.Add(this.close);
-            this.Controls.Add(this.CopyKey);
+            this.Controls.Add(this.DeActivate);
             this.Controls.Add(this.MachineID);
             this.Controls.Add(this.Activate);
             this.Load += new System.EventHandler(this.TeeCalc_Load);
@@ -137,7 +137,7 @@ namespace TeeCalc_Lic
         private System.Windows.Forms.Button Activate;
         private System.Windows.Forms.Button MachineID;
         private System.Windows.Forms.SaveFileDialog saveFileDialog1;
-        private System.Windows.Forms.Button CopyKey;
+        private System.Windows.Forms.Button DeActivate;
         private System.Windows.Forms.Button close;
         private System.Windows.Forms.TextBox licenseId;
         private System.Windows.Forms.Button LicenseID;

@@ -92,7 +92,7 @@ namespace TeeCalc_Lic
                 // hasInternet back to the engine.
                 OfflineMode.Checked = !hasInternet;
                 Activate.Enabled = true;
-                CopyKey.Enabled = true;
+                DeActivate.Enabled = true;
                 // Offline mode can be switched only while a connection was found; without one the
                 // box stays checked and locked.
                 OfflineMode.Enabled = hasInternet;
@@ -137,7 +137,7 @@ namespace TeeCalc_Lic
             this.Text = strings.CheckingTitle;
         }
 
-        private async void CopyKey_Click(object sender, EventArgs e)
+        private async void DeActivate_Click(object sender, EventArgs e)
         {
             await _TeeCalc_Engine.Remove(GetXmlFromUserDefinedFile, licenseId.Text);
         }

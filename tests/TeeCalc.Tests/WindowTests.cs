@@ -36,7 +36,7 @@ namespace TeeCalc.Tests
                 Assert.True(offlineMode.Checked);
                 Assert.False(offlineMode.Enabled);
                 Assert.True(form.Controls["Activate"].Enabled);
-                Assert.True(form.Controls["CopyKey"].Enabled);
+                Assert.True(form.Controls["DeActivate"].Enabled);
                 Assert.Equal("License Activation - offline", form.Text);
             }
         }
